@@ -60,6 +60,7 @@ namespace IconLoader
                         Minimal advancedView = new Minimal();
                         DeviceChanged += advancedView.DeviceChanged;
                         DockPanel.SetDock(advancedView, Dock.Top);
+                        advancedView.IconFileData = IconFilePicker.ProcessIconFile("pack://application:,,,/IconLoader;component/Resources/embedded", "NAL SHOUT GSM.xml");
                         MainPanel.Children.Add(advancedView);
                         this.standardMenuItem.IsChecked = false;
                         this.advancedMenuItem.IsChecked = true;
