@@ -58,10 +58,11 @@ namespace IconLoader
                     MemoryStream image = new MemoryStream();
                     using (Stream stream = open((string)icon.Attribute("File")))
                         stream.CopyTo(image);
-
-                    using (Bitmap bitmap = new Bitmap(new MemoryStream(image.ToArray())))
-                        iconFileData.totalBlockCount += (bitmap.Width * bitmap.Height * 2 + StateMachine.BlockSize - 1) / StateMachine.BlockSize;
                     iconFileData.images.Add(image.ToArray());
+
+                    image.Position = 0;
+                    using (Bitmap bitmap = new Bitmap(image))
+                        iconFileData.totalBlockCount += (bitmap.Width * bitmap.Height * 2 + StateMachine.BlockSize - 1) / StateMachine.BlockSize;
                 }
                 return iconFileData;
             }
