@@ -119,6 +119,7 @@ namespace IconLoader
                 internalState = DeviceInternalState.SendingEscapeCommand;
                 string command = "+++AT\rAT\r";
                 System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                dataFromRead = "";
                 USB.WriteData(encoding.GetBytes(command));
                 stopInactivityTimer();
                 startInactivityTimer();
@@ -132,12 +133,12 @@ namespace IconLoader
                     args.Status = QueryStatus.Failure;
                     args.Command = command;
                     QueryComplete(this, args);
-                    queries.RemoveAt(0);
-                    if (queries.Count > 0)
-                    {
-                        query();
-                        return;
-                    }
+                }
+                queries.RemoveAt(0);
+                if (queries.Count > 0)
+                {
+                    query();
+                    return;
                 }
                 internalState = DeviceInternalState.Idle;
                 stopInactivityTimer();
@@ -179,12 +180,12 @@ namespace IconLoader
                 args.Result = null;
                 args.Command = command;
                 QueryComplete(this, args);
-                queries.RemoveAt(0);
-                if (queries.Count > 0)
-                {
-                    query();
-                    return;
-                }
+            }
+            queries.RemoveAt(0);
+            if (queries.Count > 0)
+            {
+                query();
+                return;
             }
             USB.Disconnect();
             USB = null;
@@ -251,17 +252,17 @@ namespace IconLoader
                                     args.Status = QueryStatus.Success;
                                     args.Command = this.command;
                                     QueryComplete(this, args);                                    
-                                    queries.RemoveAt(0);
-                                    if (queries.Count > 0)
-                                    {
-                                        query();
-                                        break;
-                                    }
                                 }
+                                queries.RemoveAt(0);
+                                if (queries.Count > 0)
+                                {
+                                    query();
+                                    break;
+                                }
+                                internalState = DeviceInternalState.Idle;
+                                stopInactivityTimer();
+                                cleanup();
                             }
-                            internalState = DeviceInternalState.Idle;
-                            stopInactivityTimer();
-                            cleanup();
                         }
                         break;
                 }                
@@ -330,12 +331,12 @@ namespace IconLoader
                     args.Status = QueryStatus.Timeout;
                     args.Command = command;
                     QueryComplete(this, args);
-                    queries.RemoveAt(0);
-                    if (queries.Count > 0)
-                    {
-                        query();
-                        return;
-                    }
+                }
+                queries.RemoveAt(0);
+                if (queries.Count > 0)
+                {
+                    query();
+                    return;
                 }
             }
             internalState = DeviceInternalState.Idle;

@@ -87,6 +87,21 @@ namespace IconLoader.Tests
         }
 
         [Fact]
+        public void QueriesThatFailedUnheardAreNotRunAgain()
+        {
+            // As the Minimal view does: it queries first and subscribes afterwards
+            Device device = new Device(@"\\?\usb#vid_0000&pid_0000#late#{00000000-0000-0000-0000-000000000000}");
+            device.Query(Device.Command.IMEI);
+            device.Query(Device.Command.Model);
+            AddDevice("late", "300000000000001", "SHOUT gsm");
+
+            Device.QueryEventArgs result = Query(device, Device.Command.Model).Single();
+
+            Assert.Equal(Device.Command.Model, result.Command);
+            Assert.Equal("SHOUT gsm", result.Result);
+        }
+
+        [Fact]
         public void ModelQueryOfADeviceThatDoesNotAnswerTimesOut()
         {
             Device device = new Device(AddDevice("a", "300000000000001", null));
