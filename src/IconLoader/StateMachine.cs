@@ -112,6 +112,8 @@ namespace IconLoader
             if (USB != null)
             {
                 this.USB = USB;
+                this.USB.PacketReadCompleted -= new PacketReadCompletedEventHandler(OnNalUsbPacketReadCompleted);
+                this.USB.ConnectionLost -= USB_ConnectionLost;
                 this.USB.PacketReadCompleted += new PacketReadCompletedEventHandler(OnNalUsbPacketReadCompleted);
                 this.USB.ConnectionLost += USB_ConnectionLost;
 
@@ -122,6 +124,7 @@ namespace IconLoader
                         stopRequested = false;
                         loadingState = LoadingState.Starting;
                         completedStatus = CompletedStatus.None;
+                        dataFromRead = "";
                         updateProgress();
 
                         pairsIndex = currentImagesIndex = 0;
@@ -315,6 +318,7 @@ namespace IconLoader
             if (loadingState != LoadingState.Stopped)
             {
                 USB.Disconnect();
+                stopInactivityTimer();
                 loadingState = LoadingState.Stopped;
                 completedStatus = CompletedStatus.Disconnected;
                 updateProgress();

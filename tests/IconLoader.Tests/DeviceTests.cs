@@ -37,12 +37,12 @@ namespace IconLoader.Tests
             return NalUsb.GetDevicePaths().Single(path => path.Contains("#" + name + "#"));
         }
 
-        // Runs the dispatcher, as the program's window does, until done or 20 seconds have passed
-        private static void RunUntil(Func<bool> done)
+        // Runs the dispatcher, as the program's window does, until done or the seconds have passed
+        private static void RunUntil(Func<bool> done, int seconds = 20)
         {
             DispatcherFrame frame = new DispatcherFrame();
             DispatcherTimer timer = new DispatcherTimer();
-            DateTime deadline = DateTime.Now.AddSeconds(20);
+            DateTime deadline = DateTime.Now.AddSeconds(seconds);
             timer.Interval = TimeSpan.FromMilliseconds(20);
             timer.Tick += (sender, e) => frame.Continue = !done() && DateTime.Now < deadline;
             timer.Start();
@@ -213,6 +213,8 @@ namespace IconLoader.Tests
 
             List<ProgressEventArgs> progress = StartLoad(device, ReadIconFile(), () => Directory.Delete(Path.Combine(folder, "devices", "a"), true));
             RunUntil(() => Stopped(progress));
+            // past the loader's 10-second inactivity timeout
+            RunUntil(() => false, 11);
 
             Assert.Equal(StateMachine.CompletedStatus.Disconnected, progress.Last().CompletedStatus);
         }
