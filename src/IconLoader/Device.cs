@@ -117,10 +117,10 @@ namespace IconLoader
                (!USB.Connected() && (string.IsNullOrEmpty(DevicePath) && USB.Connect() || USB.Connect(DevicePath))))
             {
                 internalState = DeviceInternalState.SendingEscapeCommand;
-                string command = "+++AT\rAT\r";
+                string escapeCommand = "+++AT\rAT\r";
                 System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
                 dataFromRead = "";
-                USB.WriteData(encoding.GetBytes(command));
+                USB.WriteData(encoding.GetBytes(escapeCommand));
                 stopInactivityTimer();
                 startInactivityTimer();
             }
@@ -200,17 +200,17 @@ namespace IconLoader
                 {
                     case DeviceInternalState.SendingEscapeCommand:
                         int index;
-                        bool command = false;
+                        bool found = false;
                         index = dataFromRead.IndexOf("COMMAND MODE\r\n\r\n");
                         if (index != -1)
                         {
-                            command = true;
+                            found = true;
                             dataFromRead = dataFromRead.Substring(index + "COMMAND MODE\r\n\r\n".Length);                            
                         }
                         index = dataFromRead.IndexOf("COMMAND MODE: Ready for Input\r\n");
                         if (index != -1)
                         {
-                            command = true;
+                            found = true;
                             dataFromRead = dataFromRead.Substring(index + "COMMAND MODE: Ready for Input\r\n".Length);                            
                         }
                         index = dataFromRead.IndexOf("OK\r\n");
@@ -220,11 +220,11 @@ namespace IconLoader
                             index = dataFromRead.IndexOf("OK\r\n");
                             if (index != -1)
                             {
-                                command = true;
+                                found = true;
                                 dataFromRead = dataFromRead.Substring(index + "OK\r\n".Length);                                
                             }                        
                         }
-                        if (command)
+                        if (found)
                         {
                             internalState = DeviceInternalState.SendingCommand;
                             string commandText = CommandExtension.ToString(this.command);
@@ -242,9 +242,9 @@ namespace IconLoader
                             index = dataFromRead.IndexOf(commandText);
                             if (index != -1)
                             {
-                                char[] delimeter = new char[] { '\r', '\n' };
+                                char[] delimiters = new char[] { '\r', '\n' };
                                 dataFromRead = dataFromRead.Substring(index + commandText.Length);
-                                dataFromRead = dataFromRead.Trim(delimeter).Split(delimeter)[0];
+                                dataFromRead = dataFromRead.Trim(delimiters).Split(delimiters)[0];
                                 if (QueryComplete != null)
                                 {
                                     QueryEventArgs args = new QueryEventArgs();

@@ -28,15 +28,15 @@ namespace IconLoader
             MainPanel.Children.Clear();
             if (Properties.Settings.Default.MinimalBuild)
             {
-                Minimal advancedView = new Minimal();
-                DeviceChanged += advancedView.DeviceChanged;
-                MainPanel.Children.Add(advancedView);
+                Minimal minimalView = new Minimal();
+                DeviceChanged += minimalView.DeviceChanged;
+                MainPanel.Children.Add(minimalView);
                 this.standardMenuItem.IsChecked = false;
                 this.advancedMenuItem.IsChecked = false;
                 IconFileData iconFileData = IconFilePicker.ProcessIconFile("pack://application:,,,/IconLoader;component/Resources/embedded", "NAL SHOUT GSM.xml");
                 if (iconFileData != null)
                 {
-                    advancedView.IconFileData = iconFileData;
+                    minimalView.IconFileData = iconFileData;
                 }
                 viewMenuItem.Visibility = Visibility.Hidden;
             }

@@ -111,10 +111,10 @@ namespace IconLoader
                     if (result != null)
                     {
                         // If the model name doesn't look right, prevent loading
-                        int shouutGSMIdx = result.ToUpper().IndexOf("SHOUT GSM");
+                        int shoutGsmIndex = result.ToUpper().IndexOf("SHOUT GSM");
 
                         #region shout gsm not connected
-                        if (shouutGSMIdx < 0)
+                        if (shoutGsmIndex < 0)
                         {
                             DownloadIcon.Visibility = Visibility.Hidden;
                             LoadingProgressBar.Visibility = Visibility.Hidden;
