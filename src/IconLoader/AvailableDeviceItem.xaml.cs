@@ -1,7 +1,5 @@
 using Nal.Usb;
 using System;
-using System.Runtime.CompilerServices;
-using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -118,9 +118,8 @@ namespace IconLoader
 		{
 			if (msg == WM_DEVICECHANGE)
 			{
-				EventArgs evt = new EventArgs();
 				if (DeviceChanged != null)
-					DeviceChanged(this, evt);
+					DeviceChanged(this, EventArgs.Empty);
 			}
 			return IntPtr.Zero;
 		}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Timers;
 using Nal.Usb;
 using System.Drawing;
 using System.Windows.Threading;
@@ -94,9 +93,9 @@ namespace IconLoader
 
         public static UInt16 ColorToRGB(System.Drawing.Color c)
         {
-            return (UInt16)((((UInt16)(c.R >> 3)) << 11) |
-                            (((UInt16)(c.G >> 2)) << 5) |
-                            (((UInt16)(c.B >> 3))));
+            return (UInt16)(((c.R >> 3) << 11) |
+                            ((c.G >> 2) << 5) |
+                            (c.B >> 3));
         }
 
         public void Add(String command, Dictionary<short, System.IO.Stream> images)
@@ -329,15 +328,12 @@ namespace IconLoader
         {
             if (stopRequested == false)
             {
-                string outputString;
-                System.IO.Stream currentImageStream = currentPair.Images[currentImagesIndex];
-                imageFile = new Bitmap(currentImageStream);
-                outputString = string.Format("{0}={1},{2},{3}\r", currentPair.Command, currentImagesIndex, imageFile.Width, imageFile.Height);
+                imageFile = new Bitmap(currentPair.Images[currentImagesIndex]);
+                string outputString = string.Format("{0}={1},{2},{3}\r", currentPair.Command, currentImagesIndex, imageFile.Width, imageFile.Height);
                 currentImagesIndex++;
 
-                byte[] outputBytes;
                 System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-                outputBytes = asciiEncoding.GetBytes(outputString);
+                byte[] outputBytes = asciiEncoding.GetBytes(outputString);
                 USB.WriteData(outputBytes);
                 stopInactivityTimer();
                 startInactivityTimer();
@@ -356,8 +352,6 @@ namespace IconLoader
 
         private void SendIconDataBlock()
         {
-            byte[] outputBytes;
-
             int offset = imageBlockOffset * BlockSize;
 
             int bytes = 0;
@@ -367,8 +361,7 @@ namespace IconLoader
                     if (bytes >= offset)
                     {
                         UInt16 pixel = ColorToRGB(imageFile.GetPixel(i, j));
-                        outputBytes = BitConverter.GetBytes(pixel);
-                        USB.WriteData(outputBytes);
+                        USB.WriteData(BitConverter.GetBytes(pixel));
                         stopInactivityTimer();
                         startInactivityTimer();
                     }
